@@ -65,7 +65,7 @@ namespace dalviLia
 
             string[] directories = System.IO.Directory.GetDirectories(sVoicePath + "B46", "*.*", System.IO.SearchOption.TopDirectoryOnly);
 
-            Regex regEx = new Regex("[\\+\\d].*");
+            Regex regEx = new Regex("^[\\+\\d].*");
 
             foreach (string profile in directories)
             {

@@ -1,0 +1,63 @@
+using System;
+using System.Collections;
+using System.Configuration.Install;
+using System.Diagnostics;
+using System.IO;
+using dalviLia;
+using Xunit;
+
+// The jobs share the current folder, PATH and Mono's registry, which belong to the process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace iswihelp.Tests
+{
+    // Runs a job as the example does: in a temp copy of stubs/windows, first on PATH, with stubs/registry.
+    public abstract class JobTest : IDisposable
+    {
+        protected readonly string Temp = Path.Combine(Path.GetTempPath(), "iswihelp-test-" + Guid.NewGuid().ToString("N"));
+        protected readonly string Windows;
+        private readonly string oldDirectory = Environment.CurrentDirectory;
+        private readonly string oldPath = Environment.GetEnvironmentVariable("PATH");
+
+        protected JobTest()
+        {
+            string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
+            Windows = Path.Combine(Temp, "windows");
+            Directory.CreateDirectory(Temp);
+            Process.Start("cp", "-r \"" + Path.Combine(stubs, "windows") + "\" \"" + Windows + "\"").WaitForExit();
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(stubs, "registry"));
+            Environment.SetEnvironmentVariable("PATH", Windows + ":" + oldPath);
+            Environment.CurrentDirectory = Windows;
+        }
+
+        // Returns what the job logged.
+        protected string Run(params string[] pairs)
+        {
+            InstallContext context = new InstallContext(null, new[] { "LogToConsole=true" });
+            foreach (string pair in pairs)
+            {
+                int split = pair.IndexOf('=');
+                context.Parameters[pair.Substring(0, split)] = pair.Substring(split + 1);
+            }
+            TextWriter console = Console.Out;
+            StringWriter log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                new iswihelp_installer { Context = context }.Install(new Hashtable());
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return log.ToString();
+        }
+
+        public void Dispose()
+        {
+            Environment.CurrentDirectory = oldDirectory;
+            Environment.SetEnvironmentVariable("PATH", oldPath);
+            Directory.Delete(Temp, true);
+        }
+    }
+}
