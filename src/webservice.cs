@@ -157,7 +157,7 @@ namespace dalviLia
 
             if (File.Exists(aspWow32Isapi))
             {
-                helpers.Log(installer, aspWow32Isapi + "  set config -section:isapiCgiRestriction \"/[path='" + aspWow64Isapi + "'].allowed:\"True\"\" /commit:apphost");
+                helpers.Log(installer, aspWow32Isapi + "  set config -section:isapiCgiRestriction \"/[path='" + aspWow32Isapi + "'].allowed:\"True\"\" /commit:apphost");
                 proc = Process.Start(appcmdPath, "set config -section:isapiCgiRestriction \"/[path='" + aspWow32Isapi + "'].allowed:\"True\"\" /commit:apphost");
                 if (proc != null) proc.WaitForExit();
             }
