@@ -242,9 +242,14 @@ namespace System.Management.Automation
         }
 
         // Cert:\LocalMachine\My and Microsoft.PowerShell.Security\Certificate::LocalMachine\My name the same store.
+        private static string StoreName(string location)
+        {
+            return location.Substring(location.LastIndexOf(':') + 1).Trim('\\');
+        }
+
         private static string StoreFolder(string location)
         {
-            return Path.Combine(Path.GetTempPath(), "Cert", location.Substring(location.LastIndexOf(':') + 1).Trim('\\').Replace('\\', '/'));
+            return Path.Combine(Path.GetTempPath(), "Cert", StoreName(location).Replace('\\', '/'));
         }
 
         private static Certificate NewSelfSignedCertificate(Dictionary<string, object> args)
@@ -254,7 +259,8 @@ namespace System.Management.Automation
             string location = (string)args["CertStoreLocation"];
             DateTime notAfter = args.ContainsKey("NotAfter") ? (DateTime)args["NotAfter"] : DateTime.Now.AddYears(1);
 
-            string folder = Path.Combine(StoreFolder(location), Guid.NewGuid().ToString("N"));
+            string store = StoreFolder(location);
+            string folder = Path.Combine(store, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             Openssl(string.Format("req -x509 -newkey rsa:2048 -nodes -keyout \"{0}/key.pem\" -out \"{0}/cert.pem\" -days {1} -subj \"/CN={2}\" -addext \"subjectAltName=DNS:{3}\"",
                 folder, (int)Math.Ceiling((notAfter - DateTime.Now).TotalDays), names[0], string.Join(",DNS:", names)), "");
@@ -264,9 +270,9 @@ namespace System.Management.Automation
                 Thumbprint = new X509Certificate2(Path.Combine(folder, "cert.pem")).Thumbprint,
                 Subject = "CN=" + names[0],
                 FriendlyName = args.ContainsKey("FriendlyName") ? (string)args["FriendlyName"] : "",
-                PSParentPath = "Microsoft.PowerShell.Security\\Certificate::" + location.Substring(location.LastIndexOf(':') + 1).Trim('\\'),
+                PSParentPath = "Microsoft.PowerShell.Security\\Certificate::" + StoreName(location),
             };
-            Directory.Move(folder, Path.Combine(StoreFolder(location), cert.Thumbprint));
+            Directory.Move(folder, Path.Combine(store, cert.Thumbprint));
             return cert;
         }
 
