@@ -3,9 +3,9 @@ using System.Configuration.Install;
 using dalviLia;
 
 // Does the setup's part: hands the command line's name=value pairs to the installer class and calls Install.
-class Program
+public class Program
 {
-    static void Main(string[] args)
+    public static void Main(string[] args)
     {
         // Mono's InstallContext lower-cases the values it parses, so the pairs go into Parameters as they are.
         InstallContext context = new InstallContext(null, new[] { "LogToConsole=true" });

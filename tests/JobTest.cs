@@ -1,9 +1,6 @@
 using System;
-using System.Collections;
-using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
-using dalviLia;
 using Xunit;
 
 // The jobs share the current folder, PATH and Mono's registry, which belong to the process.
@@ -11,7 +8,7 @@ using Xunit;
 
 namespace iswihelp.Tests
 {
-    // Runs a job as the example does: in a temp copy of stubs/windows, first on PATH, with stubs/registry.
+    // Runs a job through the example's start: in a temp copy of stubs/windows, first on PATH, with stubs/registry.
     public abstract class JobTest : IDisposable
     {
         protected readonly string Temp = Path.Combine(Path.GetTempPath(), "iswihelp-test-" + Guid.NewGuid().ToString("N"));
@@ -33,18 +30,12 @@ namespace iswihelp.Tests
         // Returns what the job logged.
         protected string Run(params string[] pairs)
         {
-            InstallContext context = new InstallContext(null, new[] { "LogToConsole=true" });
-            foreach (string pair in pairs)
-            {
-                int split = pair.IndexOf('=');
-                context.Parameters[pair.Substring(0, split)] = pair.Substring(split + 1);
-            }
             TextWriter console = Console.Out;
             StringWriter log = new StringWriter();
             Console.SetOut(log);
             try
             {
-                new iswihelp_installer { Context = context }.Install(new Hashtable());
+                Program.Main(pairs);
             }
             finally
             {

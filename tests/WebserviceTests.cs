@@ -38,11 +38,13 @@ namespace iswihelp.Tests
             Assert.False(File.Exists(WebConfig));
         }
 
-        private XmlElement ProcessModel()
+        // The DefaultAppPool's processModel attributes, joined by spaces.
+        private string Account(params string[] attributes)
         {
             XmlDocument config = new XmlDocument();
             config.Load(Path.Combine(Windows, "inetsrv", "config", "applicationHost.config"));
-            return (XmlElement)config.SelectSingleNode("//applicationPools/add[@name='DefaultAppPool']/processModel");
+            XmlElement processModel = (XmlElement)config.SelectSingleNode("//applicationPools/add[@name='DefaultAppPool']/processModel");
+            return string.Join(" ", attributes.Select(processModel.GetAttribute));
         }
 
         [Fact]
@@ -53,7 +55,7 @@ namespace iswihelp.Tests
             try
             {
                 string log = Run("function=SetAppPoolAccount", "applicationpoolname=DefaultAppPool", "user=CORP\\fax", "password=pä$$wörd", "loaduserprofile=True", "overwrite=True");
-                Assert.Equal("SpecificUser CORP\\fax pä$$wörd true", string.Join(" ", ProcessModel().GetAttribute("identityType"), ProcessModel().GetAttribute("userName"), ProcessModel().GetAttribute("password"), ProcessModel().GetAttribute("loadUserProfile")));
+                Assert.Equal("SpecificUser CORP\\fax pä$$wörd true", Account("identityType", "userName", "password", "loadUserProfile"));
                 Assert.Contains("ApplicationPool stopped", log);
                 Assert.Contains("ApplicationPool started", log);
 
@@ -63,10 +65,10 @@ namespace iswihelp.Tests
                 Assert.DoesNotContain("wörd", saved[2]);
 
                 Run("function=SetAppPoolAccount", "applicationpoolname=DefaultAppPool", "overwrite=True");
-                Assert.Equal("NetworkService", ProcessModel().GetAttribute("identityType"));
+                Assert.Equal("NetworkService", Account("identityType"));
 
                 Run("function=SetAppPoolAccount", "applicationpoolname=DefaultAppPool", "overwrite=False");
-                Assert.Equal("SpecificUser CORP\\fax pä$$wörd", string.Join(" ", ProcessModel().GetAttribute("identityType"), ProcessModel().GetAttribute("userName"), ProcessModel().GetAttribute("password")));
+                Assert.Equal("SpecificUser CORP\\fax pä$$wörd", Account("identityType", "userName", "password"));
             }
             finally
             {
