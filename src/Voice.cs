@@ -13,9 +13,11 @@ namespace dalviLia
             s = "/online /Quiet /NoRestart /Enable-Feature /all /FeatureName:QWAVE ";
 
             helpers.Log(installer, "dism.exe " + s);
-            System.Diagnostics.Process WaitProcess = System.Diagnostics.Process.Start("dism.exe", s);
-            if (WaitProcess != null)
-                WaitProcess.WaitForExit();
+            using (System.Diagnostics.Process WaitProcess = System.Diagnostics.Process.Start("dism.exe", s))
+            {
+                if (WaitProcess != null)
+                    WaitProcess.WaitForExit();
+            }
         }
 
 
@@ -80,6 +82,8 @@ namespace dalviLia
                     foreach (string newPath in System.IO.Directory.GetFiles(profile, "*.*", System.IO.SearchOption.TopDirectoryOnly))
                     {
                         FileInfo f1 = new FileInfo(newPath);
+                        if (File.Exists(System.IO.Path.Combine(sVoicePath, "Users", DiProfiles.Name, f1.Name)))
+                            continue;
                         File.Copy(newPath, System.IO.Path.Combine(sVoicePath, "Users", DiProfiles.Name, f1.Name), false);
                         bCopiedSomething = true;
                     }

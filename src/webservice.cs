@@ -55,8 +55,8 @@ namespace dalviLia
                         aspWow64Isapi)
             );
 
-            wow64_32bit.Attributes["allowed"].Value = "true";
-            wow64_64bit.Attributes["allowed"].Value = "true";
+            if (wow64_32bit != null) ((XmlElement)wow64_32bit).SetAttribute("allowed", "true");
+            if (wow64_64bit != null) ((XmlElement)wow64_64bit).SetAttribute("allowed", "true");
 
             wow64Config.Save(wow64ConfigPath);
 
@@ -182,6 +182,7 @@ namespace dalviLia
 
             RegistryKey rk = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
             string productName = rk.GetValue("ProductName") as string;
+            rk.Close();
             if (productName != null)
             {
                 helpers.Log(installer, "Windows ProductName: " + productName);
@@ -296,7 +297,7 @@ namespace dalviLia
             {
                 return def;
             }
-            return param;
+            return System.Security.SecurityElement.Escape(param);
         }
 
         internal static void GetAppPoolAccount(iswihelp_installer installer, string applicationpoolname)
@@ -508,6 +509,7 @@ namespace dalviLia
             }
 
             string ReleaseId = rk.GetValue("ReleaseId") as string;
+            rk.Close();
             if (ReleaseId != null)
             {
                 helpers.Log(installer, "Windows ReleaseId: " + ReleaseId);

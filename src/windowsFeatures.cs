@@ -26,6 +26,7 @@ namespace dalviLia
 
             RegistryKey rk = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
             string productName = rk.GetValue("ProductName") as string;
+            rk.Close();
             if (productName != null)
             {
                 helpers.Log(installer, "Windows ProductName: " + productName);
@@ -35,6 +36,11 @@ namespace dalviLia
             if (isWindows2012)
             {
                 args = "/online /NoRestart /Enable-Feature /All /FeatureName:\"" + featureName.Replace("\"", "") + "\" ";
+            }
+            else
+            {
+                helpers.Log(installer, "InstallFeature: Windows older than 6.2, dism.exe not started");
+                return;
             }
             helpers.Log(installer, "dism.exe " + args);
             Process proc = Process.Start("dism.exe", args);
@@ -53,6 +59,7 @@ namespace dalviLia
 
             RegistryKey rk = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
             string productName = rk.GetValue("ProductName") as string;
+            rk.Close();
             if (productName != null)
             {
                 helpers.Log(installer, "Windows ProductName: " + productName);
@@ -62,6 +69,11 @@ namespace dalviLia
             if (isWindows2012)
             {
                 args = "/online /NoRestart /Enable-Feature /All " + "/FeatureName:SNMP " + "/FeatureName:RSAT " + "/FeatureName:ServerManager-Core-RSAT-Feature-Tools " + "/FeatureName:Server-RSAT-SNMP";
+            }
+            else
+            {
+                helpers.Log(installer, "InstallSnmp: Windows older than 6.2, dism.exe not started");
+                return;
             }
             helpers.Log(installer, "dism.exe " + args);
             Process proc = Process.Start("dism.exe", args);

@@ -60,6 +60,21 @@ namespace iswihelp.Tests
         }
 
         [Fact]
+        public void EnableNet4_AllowsTheEntryThatIsThere()
+        {
+            string path = Path.Combine(Windows, "inetsrv", "config", "applicationHost.config");
+            XmlDocument config = new XmlDocument();
+            config.Load(path);
+            XmlNodeList entries = config.SelectNodes("//isapiCgiRestriction/add");
+            ((XmlElement)entries[0]).RemoveAttribute("allowed");
+            entries[1].ParentNode.RemoveChild(entries[1]);
+            config.Save(path);
+
+            Run("function=EnableNet4");
+            Assert.Equal(new[] { "true" }, Allowed());
+        }
+
+        [Fact]
         public void EnableNet4AppCmd_RegistersAndAllowsAspNet4()
         {
             string log = Run("function=EnableNet4AppCmd");

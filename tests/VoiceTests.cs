@@ -40,6 +40,13 @@ namespace iswihelp.Tests
             Assert.Equal("100", File.ReadAllText(Path.Combine(Voice, "Users", "100", "settings.xml")));
             Assert.False(Directory.Exists(Path.Combine(Voice, "Users", "Prompts2")));
             Assert.Contains("Prompts2' is not an users profile", log);
+
+            // A second restore copies what is new and keeps the files that are there.
+            File.WriteAllText(Path.Combine(Voice, "Users", "100", "settings.xml"), "kept");
+            File.WriteAllText(Path.Combine(Voice + "B46", "+4930123", "name.wav"), "new");
+            Run("function=RestoreVoiceUserAfterUpgrade6", "voicepath=" + Voice);
+            Assert.Equal("kept", File.ReadAllText(Path.Combine(Voice, "Users", "100", "settings.xml")));
+            Assert.Equal("new", File.ReadAllText(Path.Combine(Voice, "Users", "+4930123", "name.wav")));
         }
 
         [Fact]

@@ -31,6 +31,17 @@ namespace iswihelp.Tests
         }
 
         [Fact]
+        public void ModifyWebConfig_KeepsTheXmlWellFormed()
+        {
+            File.WriteAllText(WebConfig, "<appSettings><add key=\"ldappw\" value=\"###placeholderldappw###\" /></appSettings>");
+            Run("function=ModifyWebConfig", "webconfigpath=" + WebConfig, "ldappw=a&b<c\"d");
+
+            XmlDocument config = new XmlDocument();
+            config.Load(WebConfig);
+            Assert.Equal("a&b<c\"d", ((XmlElement)config.SelectSingleNode("//add")).GetAttribute("value"));
+        }
+
+        [Fact]
         public void ModifyWebConfig_MissingWebConfigIsLogged()
         {
             Assert.Contains("File " + WebConfig + " not found", Run("function=ModifyWebConfig", "webconfigpath=" + Temp));
