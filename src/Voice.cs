@@ -82,9 +82,10 @@ namespace dalviLia
                     foreach (string newPath in System.IO.Directory.GetFiles(profile, "*.*", System.IO.SearchOption.TopDirectoryOnly))
                     {
                         FileInfo f1 = new FileInfo(newPath);
-                        if (File.Exists(System.IO.Path.Combine(sVoicePath, "Users", DiProfiles.Name, f1.Name)))
+                        string target = System.IO.Path.Combine(sVoicePath, "Users", DiProfiles.Name, f1.Name);
+                        if (File.Exists(target))
                             continue;
-                        File.Copy(newPath, System.IO.Path.Combine(sVoicePath, "Users", DiProfiles.Name, f1.Name), false);
+                        File.Copy(newPath, target, false);
                         bCopiedSomething = true;
                     }
                 }

@@ -48,7 +48,7 @@ namespace iswihelp.Tests
         private string[] Allowed()
         {
             XmlDocument config = new XmlDocument();
-            config.Load(Path.Combine(Windows, "inetsrv", "config", "applicationHost.config"));
+            config.Load(AppHostConfig);
             return config.SelectNodes("//isapiCgiRestriction/add").Cast<XmlElement>().Select(e => e.GetAttribute("allowed")).ToArray();
         }
 
@@ -62,13 +62,12 @@ namespace iswihelp.Tests
         [Fact]
         public void EnableNet4_AllowsTheEntryThatIsThere()
         {
-            string path = Path.Combine(Windows, "inetsrv", "config", "applicationHost.config");
             XmlDocument config = new XmlDocument();
-            config.Load(path);
+            config.Load(AppHostConfig);
             XmlNodeList entries = config.SelectNodes("//isapiCgiRestriction/add");
             ((XmlElement)entries[0]).RemoveAttribute("allowed");
             entries[1].ParentNode.RemoveChild(entries[1]);
-            config.Save(path);
+            config.Save(AppHostConfig);
 
             Run("function=EnableNet4");
             Assert.Equal(new[] { "true" }, Allowed());

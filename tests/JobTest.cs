@@ -13,6 +13,7 @@ namespace iswihelp.Tests
     {
         protected readonly string Temp = Path.Combine(Path.GetTempPath(), "iswihelp-test-" + Guid.NewGuid().ToString("N"));
         protected readonly string Windows;
+        protected string AppHostConfig { get { return Path.Combine(Windows, "inetsrv", "config", "applicationHost.config"); } }
         private readonly string oldDirectory = Environment.CurrentDirectory;
         private readonly string oldPath = Environment.GetEnvironmentVariable("PATH");
 

@@ -53,7 +53,7 @@ namespace iswihelp.Tests
         private string Account(params string[] attributes)
         {
             XmlDocument config = new XmlDocument();
-            config.Load(Path.Combine(Windows, "inetsrv", "config", "applicationHost.config"));
+            config.Load(AppHostConfig);
             XmlElement processModel = (XmlElement)config.SelectSingleNode("//applicationPools/add[@name='DefaultAppPool']/processModel");
             return string.Join(" ", attributes.Select(processModel.GetAttribute));
         }
