@@ -9,11 +9,10 @@ namespace dalviLia
     {
         internal static void InstallQWave(iswihelp_installer installer)
         {
-            string s = "";
-            s = "/online /Quiet /NoRestart /Enable-Feature /all /FeatureName:QWAVE ";
+            string args = "/online /Quiet /NoRestart /Enable-Feature /all /FeatureName:QWAVE ";
 
-            helpers.Log(installer, "dism.exe " + s);
-            using (System.Diagnostics.Process WaitProcess = System.Diagnostics.Process.Start("dism.exe", s))
+            helpers.Log(installer, "dism.exe " + args);
+            using (System.Diagnostics.Process WaitProcess = System.Diagnostics.Process.Start("dism.exe", args))
             {
                 if (WaitProcess != null)
                     WaitProcess.WaitForExit();
@@ -60,8 +59,6 @@ namespace dalviLia
                 return;
             }
 
-            bool bCopiedSomething = false;
-
             helpers.Log(installer, "RestoreVoiceUserAfterUpgrade6: create dir 'users'");
             System.IO.Directory.CreateDirectory(System.IO.Path.Combine(sVoicePath, "Users"));
 
@@ -71,22 +68,21 @@ namespace dalviLia
 
             foreach (string profile in directories)
             {
-                DirectoryInfo DiProfiles = new DirectoryInfo(profile);
-                if (regEx.IsMatch(DiProfiles.Name))
+                DirectoryInfo diProfile = new DirectoryInfo(profile);
+                if (regEx.IsMatch(diProfile.Name))
                 {
-                    helpers.Log(installer, "RestoreVoiceUserAfterUpgrade6: create users dir'" + DiProfiles.Name + "'");
-                    System.IO.Directory.CreateDirectory(System.IO.Path.Combine(sVoicePath, "Users", DiProfiles.Name));
+                    helpers.Log(installer, "RestoreVoiceUserAfterUpgrade6: create users dir'" + diProfile.Name + "'");
+                    System.IO.Directory.CreateDirectory(System.IO.Path.Combine(sVoicePath, "Users", diProfile.Name));
 
-                    helpers.Log(installer, "RestoreVoiceUserAfterUpgrade6: copy users '" + profile + "' profile to voicepath/users/" + DiProfiles.Name);
+                    helpers.Log(installer, "RestoreVoiceUserAfterUpgrade6: copy users '" + profile + "' profile to voicepath/users/" + diProfile.Name);
                     //Copy all the files without overwriting existing ones
-                    foreach (string newPath in System.IO.Directory.GetFiles(profile, "*.*", System.IO.SearchOption.TopDirectoryOnly))
+                    foreach (string sourceFile in System.IO.Directory.GetFiles(profile, "*.*", System.IO.SearchOption.TopDirectoryOnly))
                     {
-                        FileInfo f1 = new FileInfo(newPath);
-                        string target = System.IO.Path.Combine(sVoicePath, "Users", DiProfiles.Name, f1.Name);
+                        FileInfo fileInfo = new FileInfo(sourceFile);
+                        string target = System.IO.Path.Combine(sVoicePath, "Users", diProfile.Name, fileInfo.Name);
                         if (File.Exists(target))
                             continue;
-                        File.Copy(newPath, target, false);
-                        bCopiedSomething = true;
+                        File.Copy(sourceFile, target, false);
                     }
                 }
                 else
