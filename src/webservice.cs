@@ -173,7 +173,7 @@ namespace dalviLia
         {
             helpers.Log(installer, "OSVersion: " + Environment.OSVersion.ToString());
             bool isWindows2012 = false;
-            bool isWindows8 = false;
+            bool isWindows10 = false;
 
             if ((Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor >= 2) || (Environment.OSVersion.Version.Major > 6))
             {
@@ -190,13 +190,13 @@ namespace dalviLia
                 {
                     if (productName.StartsWith("Windows 10"))
 					{
-                        isWindows8 = true;
+                        isWindows10 = true;
                     }
                 }
             }
 
             string args = null;
-            if (isWindows8)
+            if (isWindows10)
             {
                 helpers.Log(installer, "Is Windows 10 = TRUE ");
                 args = "/online /NoRestart /Enable-Feature /All /FeatureName:NetFx4Extended-ASPNET45 /FeatureName:IIS-WebServerRole /FeatureName:IIS-WebServer /FeatureName:IIS-CommonHttpFeatures /FeatureName:IIS-HttpErrors /FeatureName:IIS-ApplicationDevelopment /FeatureName:IIS-Security /FeatureName:IIS-RequestFiltering /FeatureName:IIS-HealthAndDiagnostics /FeatureName:IIS-HttpLogging /FeatureName:IIS-LoggingLibraries /FeatureName:IIS-Performance /FeatureName:IIS-WebServerManagementTools /FeatureName:IIS-ManagementConsole /FeatureName:IIS-ManagementScriptingTools /FeatureName:IIS-BasicAuthentication /FeatureName:IIS-WindowsAuthentication /FeatureName:WCF-Services45 /FeatureName:WCF-HTTP-Activation45 /FeatureName:WCF-TCP-Activation45 /FeatureName:WCF-Pipe-Activation45 /FeatureName:WCF-TCP-PortSharing45 /FeatureName:IIS-ISAPIExtensions /FeatureName:IIS-ISAPIFilter /FeatureName:IIS-NetFxExtensibility45 /FeatureName:IIS-StaticContent /FeatureName:IIS-HttpRedirect /FeatureName:IIS-WebSockets /FeatureName:IIS-DefaultDocument /FeatureName:IIS-ASPNET45 /FeatureName:IIS-IIS6ManagementCompatibility /FeatureName:IIS-WMICompatibility /FeatureName:IIS-Metabase /FeatureName:IIS-LegacyScripts";
@@ -553,13 +553,13 @@ namespace dalviLia
             string ps1d = "Remove-Item " + " -path ($cert.PSParentPath.ToString()+\"\\\"+$cert.Thumbprint)";
 
 
-            List <object>resonse = new List<object>();
+            List<object> response;
             #endregion
 
 
 
-            bool x = CmdletHelper.RunCmdlet(installer, new string[] { ps1a, ps1b, ps1c, ps1d }, out string error, out resonse);
-            helpers.Log(installer, "CreateSelfSignedCertficate " + path + " " + x.ToString());
+            bool ok = CmdletHelper.RunCmdlet(installer, new string[] { ps1a, ps1b, ps1c, ps1d }, out string error, out response);
+            helpers.Log(installer, "CreateSelfSignedCertficate " + path + " " + ok.ToString());
 
 
         }
